@@ -251,9 +251,8 @@ namespace valmerex.opos.tm.service
         public override void DestroyWindow()
         {
             // CurrentWindow counts from 1 for created windows while index 0 holds the initial
-            // full-screen view, so the entry for window n is at n - 1 only when windows are
-            // destroyed from the last one back.
-            viewPort.RemoveAt(Properties.CurrentWindow - 1);
+            // full-screen view, so the entry for window n is at n.
+            viewPort.RemoveAt(Properties.CurrentWindow);
             base.DestroyWindow();
         }
 
