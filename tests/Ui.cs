@@ -75,6 +75,17 @@ namespace Tests
             Port.Received += Screen.Receive;
         }
 
+        /// <summary>Waits until the display has taken all that was written to it.</summary>
+        public void Settle()
+        {
+            int length;
+            do
+            {
+                length = Screen.ReceivedBytes.Length;
+                Thread.Sleep(100);
+            } while (length != Screen.ReceivedBytes.Length);
+        }
+
         public string Received
         {
             get { return BitConverter.ToString(Screen.ReceivedBytes).Replace("-", " "); }
