@@ -25,6 +25,7 @@ namespace VfdDisplay
         const int O_RDWR = 2, O_NOCTTY = 0x100;
         readonly int master, slave;
         readonly Thread reader;
+        volatile bool disposed;
 
         public string PortName { get; private set; }
 
@@ -58,7 +59,7 @@ namespace VfdDisplay
             while (true)
             {
                 long n = (long)read(master, buffer, (IntPtr)buffer.Length);
-                if (n <= 0) return;
+                if (n <= 0 || disposed) return;
                 byte[] data = new byte[n];
                 Array.Copy(buffer, data, n);
                 if (Received != null) Received(data);
@@ -67,11 +68,13 @@ namespace VfdDisplay
 
         public void Write(byte[] data)
         {
-            write(master, data, (IntPtr)data.Length);
+            if (!disposed) write(master, data, (IntPtr)data.Length);
         }
 
         public void Dispose()
         {
+            if (disposed) return;
+            disposed = true;
             File.Delete(PortName);
             close(slave);
             close(master);
