@@ -10,6 +10,12 @@ namespace SetupPOS
 	/// </summary>
 	public class ConnectionAndSettings : System.Windows.Forms.Form
 	{
+		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.Label label2;
+		private System.Windows.Forms.Label label3;
+		private System.Windows.Forms.Label label4;
+		private System.Windows.Forms.Label label5;
+		private System.Windows.Forms.Label label6;
 		private System.Windows.Forms.ComboBox cboPortName;
 		private System.Windows.Forms.ComboBox cboBaudRate;
 		private System.Windows.Forms.ComboBox cboDataBits;
@@ -22,10 +28,27 @@ namespace SetupPOS
 		public ConnectionAndSettings()
 		{
 			InitializeComponent();
+			Choose(cboPortName, Global.strAryPortName, Global.iPortName);
+			Choose(cboBaudRate, Global.strAryBaudRate, Global.iBaudRate);
+			Choose(cboDataBits, Global.strAryDataBits, Global.iDataBits);
+			Choose(cboStopBits, Global.strAryStopBits, Global.iStopBits);
+			Choose(cboParity, Global.strAryParity, Global.iParity);
+			Choose(cboFlowControl, Global.strAryFlowControl, Global.iFlowControl);
 			if(Global.strUIState == "View"){
 				FormBorderStyle = FormBorderStyle.None;
 				btnFinish.Visible = false;
 				btnCancel.Visible = false;
+			}
+		}
+
+		/// <summary>
+		/// Fills a list of choices and selects the chosen one, when the list has it.
+		/// </summary>
+		private static void Choose(ComboBox comboBox, string[] items, int index)
+		{
+			comboBox.Items.AddRange(items);
+			if(index < items.Length){
+				comboBox.SelectedIndex = index;
 			}
 		}
 
@@ -99,43 +122,116 @@ namespace SetupPOS
 			doc.Save(Global.strConfigurationXml);
 		}
 
-		/// <summary>
-		/// A label and a list of choices in the next row, with the chosen index selected.
-		/// </summary>
-		private ComboBox AddChoice(string text, string[] items, int index)
-		{
-			int y = 20 + Controls.Count / 2 * 40;
-			Label label = new Label();
-			label.Location = new System.Drawing.Point(12, y + 3);
-			label.Size = new System.Drawing.Size(120, 20);
-			label.Text = text;
-			ComboBox comboBox = new ComboBox();
-			comboBox.DropDownStyle = ComboBoxStyle.DropDownList;
-			comboBox.Location = new System.Drawing.Point(140, y);
-			comboBox.Size = new System.Drawing.Size(240, 20);
-			comboBox.TabIndex = Controls.Count / 2;
-			comboBox.Items.AddRange(items);
-			if(index < items.Length){
-				comboBox.SelectedIndex = index;
-			}
-			Controls.Add(label);
-			Controls.Add(comboBox);
-			return comboBox;
-		}
-
 		private void InitializeComponent()
 		{
+			this.label1 = new System.Windows.Forms.Label();
+			this.cboPortName = new System.Windows.Forms.ComboBox();
+			this.label2 = new System.Windows.Forms.Label();
+			this.cboBaudRate = new System.Windows.Forms.ComboBox();
+			this.label3 = new System.Windows.Forms.Label();
+			this.cboDataBits = new System.Windows.Forms.ComboBox();
+			this.label4 = new System.Windows.Forms.Label();
+			this.cboStopBits = new System.Windows.Forms.ComboBox();
+			this.label5 = new System.Windows.Forms.Label();
+			this.cboParity = new System.Windows.Forms.ComboBox();
+			this.label6 = new System.Windows.Forms.Label();
+			this.cboFlowControl = new System.Windows.Forms.ComboBox();
+			this.btnFinish = new System.Windows.Forms.Button();
+			this.btnCancel = new System.Windows.Forms.Button();
 			this.SuspendLayout();
-			this.cboPortName = AddChoice("Port", Global.strAryPortName, Global.iPortName);
-			this.cboBaudRate = AddChoice("Baud Rate", Global.strAryBaudRate, Global.iBaudRate);
-			this.cboDataBits = AddChoice("Data Bits", Global.strAryDataBits, Global.iDataBits);
-			this.cboStopBits = AddChoice("Stop Bits", Global.strAryStopBits, Global.iStopBits);
-			this.cboParity = AddChoice("Parity", Global.strAryParity, Global.iParity);
-			this.cboFlowControl = AddChoice("Flow Control", Global.strAryFlowControl, Global.iFlowControl);
+			// 
+			// label1
+			// 
+			this.label1.Location = new System.Drawing.Point(12, 23);
+			this.label1.Name = "label1";
+			this.label1.Size = new System.Drawing.Size(120, 20);
+			this.label1.Text = "Port";
+			// 
+			// cboPortName
+			// 
+			this.cboPortName.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+			this.cboPortName.Location = new System.Drawing.Point(140, 20);
+			this.cboPortName.Name = "cboPortName";
+			this.cboPortName.Size = new System.Drawing.Size(240, 20);
+			this.cboPortName.TabIndex = 0;
+			// 
+			// label2
+			// 
+			this.label2.Location = new System.Drawing.Point(12, 63);
+			this.label2.Name = "label2";
+			this.label2.Size = new System.Drawing.Size(120, 20);
+			this.label2.Text = "Baud Rate";
+			// 
+			// cboBaudRate
+			// 
+			this.cboBaudRate.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+			this.cboBaudRate.Location = new System.Drawing.Point(140, 60);
+			this.cboBaudRate.Name = "cboBaudRate";
+			this.cboBaudRate.Size = new System.Drawing.Size(240, 20);
+			this.cboBaudRate.TabIndex = 1;
+			// 
+			// label3
+			// 
+			this.label3.Location = new System.Drawing.Point(12, 103);
+			this.label3.Name = "label3";
+			this.label3.Size = new System.Drawing.Size(120, 20);
+			this.label3.Text = "Data Bits";
+			// 
+			// cboDataBits
+			// 
+			this.cboDataBits.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+			this.cboDataBits.Location = new System.Drawing.Point(140, 100);
+			this.cboDataBits.Name = "cboDataBits";
+			this.cboDataBits.Size = new System.Drawing.Size(240, 20);
+			this.cboDataBits.TabIndex = 2;
+			// 
+			// label4
+			// 
+			this.label4.Location = new System.Drawing.Point(12, 143);
+			this.label4.Name = "label4";
+			this.label4.Size = new System.Drawing.Size(120, 20);
+			this.label4.Text = "Stop Bits";
+			// 
+			// cboStopBits
+			// 
+			this.cboStopBits.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+			this.cboStopBits.Location = new System.Drawing.Point(140, 140);
+			this.cboStopBits.Name = "cboStopBits";
+			this.cboStopBits.Size = new System.Drawing.Size(240, 20);
+			this.cboStopBits.TabIndex = 3;
+			// 
+			// label5
+			// 
+			this.label5.Location = new System.Drawing.Point(12, 183);
+			this.label5.Name = "label5";
+			this.label5.Size = new System.Drawing.Size(120, 20);
+			this.label5.Text = "Parity";
+			// 
+			// cboParity
+			// 
+			this.cboParity.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+			this.cboParity.Location = new System.Drawing.Point(140, 180);
+			this.cboParity.Name = "cboParity";
+			this.cboParity.Size = new System.Drawing.Size(240, 20);
+			this.cboParity.TabIndex = 4;
+			// 
+			// label6
+			// 
+			this.label6.Location = new System.Drawing.Point(12, 223);
+			this.label6.Name = "label6";
+			this.label6.Size = new System.Drawing.Size(120, 20);
+			this.label6.Text = "Flow Control";
+			// 
+			// cboFlowControl
+			// 
+			this.cboFlowControl.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+			this.cboFlowControl.Location = new System.Drawing.Point(140, 220);
+			this.cboFlowControl.Name = "cboFlowControl";
+			this.cboFlowControl.Size = new System.Drawing.Size(240, 20);
+			this.cboFlowControl.TabIndex = 5;
 			// 
 			// btnFinish
 			// 
-			this.btnFinish = new System.Windows.Forms.Button();
 			this.btnFinish.Location = new System.Drawing.Point(224, 380);
 			this.btnFinish.Name = "btnFinish";
 			this.btnFinish.Size = new System.Drawing.Size(75, 23);
@@ -145,7 +241,6 @@ namespace SetupPOS
 			// 
 			// btnCancel
 			// 
-			this.btnCancel = new System.Windows.Forms.Button();
 			this.btnCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.btnCancel.Location = new System.Drawing.Point(305, 380);
 			this.btnCancel.Name = "btnCancel";
@@ -158,6 +253,18 @@ namespace SetupPOS
 			this.AcceptButton = this.btnFinish;
 			this.CancelButton = this.btnCancel;
 			this.ClientSize = new System.Drawing.Size(396, 418);
+			this.Controls.Add(this.label1);
+			this.Controls.Add(this.cboPortName);
+			this.Controls.Add(this.label2);
+			this.Controls.Add(this.cboBaudRate);
+			this.Controls.Add(this.label3);
+			this.Controls.Add(this.cboDataBits);
+			this.Controls.Add(this.label4);
+			this.Controls.Add(this.cboStopBits);
+			this.Controls.Add(this.label5);
+			this.Controls.Add(this.cboParity);
+			this.Controls.Add(this.label6);
+			this.Controls.Add(this.cboFlowControl);
 			this.Controls.Add(this.btnFinish);
 			this.Controls.Add(this.btnCancel);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
