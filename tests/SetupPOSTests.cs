@@ -11,19 +11,24 @@ namespace Tests
 {
     public class SetupPOSTests : IDisposable
     {
+        const string PortName = "/dev/ttyUSB96";
         readonly string file = Path.Combine(Path.GetTempPath(), "setuppos-test.xml");
+        readonly VfdDisplay.Pty port = new VfdDisplay.Pty(PortName);
         FormMain form;
 
         public SetupPOSTests()
         {
             File.Delete(file);
             Global.strConfigurationXml = file;
+            // As at the program's start: the ports present now, and no device chosen.
+            Global.Global_init();
             Global.strUIState = null;
         }
 
         public void Dispose()
         {
             if (form != null) form.Dispose();
+            port.Dispose();
         }
 
         void Start()
@@ -48,7 +53,7 @@ namespace Tests
         {
             File.WriteAllText(file,
                 "<?xml version=\"1.0\"?><PointOfServiceConfig Version=\"1.0\">" +
-                "<ServiceObject Type=\"LineDisplay\" Name=\"PL-200F\"><Device HardwarePath=\"/dev/ttyS0\"><LogicalName Name=\"Front\" />" +
+                "<ServiceObject Type=\"LineDisplay\" Name=\"PL-200F\"><Device HardwarePath=\"" + PortName + "\"><LogicalName Name=\"Front\" />" +
                 "<Property Name=\"Description\" Value=\"At the door\" /><Property Name=\"Manufacturer\" Value=\"valmerex\" /><Property Name=\"BaudRate\" Value=\"19200\" />" +
                 "<Property Name=\"DataBits\" Value=\"7\" /><Property Name=\"StopBits\" Value=\"Two\" /><Property Name=\"Parity\" Value=\"Odd\" /><Property Name=\"FlowControl\" Value=\"None\" /></Device></ServiceObject>" +
                 "<ServiceObject Type=\"PosPrinter\" Name=\"Printer\"><Device HardwarePath=\"COM2\"><LogicalName Name=\"Receipt\" />" +
@@ -89,7 +94,7 @@ namespace Tests
             Assert.False(settings.Enabled);
             Assert.Equal(new[] { "LineDisplay", "PL-200F", "Front", "At the door" },
                 new[] { "cboDevCategory", "cboDevName", "txtLogicalName", "txtDevDesc" }.Select(c => Ui.Get<Control>(properties, c).Text));
-            Assert.Equal(new[] { "/dev/ttyS0", "19200", "7", "Two", "Odd", "None" },
+            Assert.Equal(new[] { PortName, "19200", "7", "Two", "Odd", "None" },
                 new[] { "cboPortName", "cboBaudRate", "cboDataBits", "cboStopBits", "cboParity", "cboFlowControl" }.Select(c => Ui.Get<Control>(settings, c).Text));
 
             foreach (string path in new[] { @"OPOS Device\LineDisplay", @"OPOS Device\PosPrinter\Receipt(?)" })
@@ -108,16 +113,17 @@ namespace Tests
             {
                 timer.Tick += (s, e) =>
                 {
-                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.DialogResult == DialogResult.None))
+                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Tag == null))
                     {
-                        if (dialog is ImportantProperties && Ui.Get<TextBox>(dialog, "txtLogicalName").Text == "")
+                        dialog.Tag = "answered";
+                        if (dialog is ImportantProperties)
                         {
                             Ui.Get<TextBox>(dialog, "txtLogicalName").Text = logicalName;
                             dialog.BeginInvoke((Action)(() => Ui.Click(dialog, "btnNext")));
                         }
-                        if (dialog is ConnectionAndSettings && Ui.Get<ComboBox>(dialog, "cboPortName").Text != "/dev/ttyS0")
+                        if (dialog is ConnectionAndSettings)
                         {
-                            Ui.Get<ComboBox>(dialog, "cboPortName").Text = "/dev/ttyS0";
+                            Ui.Get<ComboBox>(dialog, "cboPortName").Text = PortName;
                             dialog.BeginInvoke((Action)(() => Ui.Click(dialog, "btnFinish")));
                         }
                     }
