@@ -3,7 +3,6 @@
 // does the host's share: the open, claimed and enabled state, turning text into cells, the cursor,
 // the windows, and the change events.
 using System;
-using System.Collections.Generic;
 
 namespace Microsoft.PointOfService
 {
@@ -11,7 +10,7 @@ namespace Microsoft.PointOfService
 
     public enum ErrorCode { Closed, NotClaimed, Disabled, Failure }
 
-    public enum HealthCheckLevel { Internal, External, Interactive }
+    public enum HealthCheckLevel { Internal }
 
     public enum CellType { Blank, Specified }
 
@@ -32,24 +31,17 @@ namespace Microsoft.PointOfService
     {
         public ServiceObjectAttribute(DeviceType deviceType, string name, string description, int majorVersion, int minorVersion)
         {
-            DeviceType = deviceType;
             Name = name;
-            Description = description;
         }
 
-        public DeviceType DeviceType { get; private set; }
         public string Name { get; private set; }
-        public string Description { get; private set; }
     }
 
     public class PosControlException : Exception
     {
         public PosControlException(string message, ErrorCode errorCode) : base(message)
         {
-            ErrorCode = errorCode;
         }
-
-        public ErrorCode ErrorCode { get; private set; }
     }
 
     public struct DirectIOData
