@@ -9,13 +9,13 @@ using Xunit;
 
 namespace Tests
 {
-    public class VfdSerialTests : IDisposable
+    public class VfdTests : IDisposable
     {
         const string PortName = "/dev/ttyUSB91";
         readonly Display display = new Display(PortName);
         readonly VFD.VFD form = new VFD.VFD();
 
-        public VfdSerialTests()
+        public VfdTests()
         {
             form.Show();
             Application.DoEvents();
@@ -187,6 +187,31 @@ namespace Tests
                 SelectPort("/dev/ttyUSB93");
                 Assert.Equal(new[] { "Reset ACK Error." }, Ui.Answering(() => Ui.Click(form, "btnResetDefault")));
             }
+        }
+
+        string[] Upgrade(byte[] firmware)
+        {
+            string file = Path.Combine(Path.GetTempPath(), "vfd-usb-firmware.hex");
+            File.WriteAllBytes(file, firmware);
+            File.Delete("usb-image.bin");
+            return Ui.Answering(() => Ui.Click(form, "btnUpgradeByUSB"), dialog: Ui.Get<OpenFileDialog>(form, "openFileDialog1"), fileName: file).ToArray();
+        }
+
+        [Fact]
+        public void UpgradeByUsbDownloadsTheFileBlockByBlock()
+        {
+            byte[] firmware = new byte[1000];
+            new Random(2).NextBytes(firmware);
+            Assert.Equal(new[] { "Upgrade OK, Please Repower On the VFD" }, Upgrade(firmware));
+            Assert.Equal("1B ED", display.Received);
+            Assert.Equal(firmware, File.ReadAllBytes("usb-image.bin"));
+        }
+
+        [Fact]
+        public void AnEmptyFileIsADownloadError()
+        {
+            Assert.Equal(new[] { "Download error!" }, Upgrade(new byte[0]));
+            Assert.False(File.Exists("usb-image.bin"));
         }
     }
 }
