@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using VfdDisplay;
 using Xunit;
@@ -58,14 +59,18 @@ namespace Tests
             Assert.Equal("EPSON(Default)", Combo("cboCommandMode").Text);
             Assert.Equal(0, Combo("cboFont").SelectedIndex);
 
+            Combo("cboBaudRate").SelectedIndex = 1;
+            Assert.Equal(1, Combo("cboBaudRate2").SelectedIndex);
+            Combo("cboCommandMode").SelectedIndex = 4;
+            Combo("cboFont").SelectedIndex = 3;
+
             using (new Display("/dev/ttyUSB92"))
             {
                 SelectPort("/dev/ttyUSB92");
                 Assert.Equal("/dev/ttyUSB92", Combo("cboDevice").SelectedItem);
             }
-
-            Combo("cboBaudRate").SelectedIndex = 1;
-            Assert.Equal(1, Combo("cboBaudRate2").SelectedIndex);
+            // Reading the ports again keeps the chosen settings.
+            Assert.Equal(new[] { 1, 4, 3 }, new[] { Combo("cboBaudRate").SelectedIndex, Combo("cboCommandMode").SelectedIndex, Combo("cboFont").SelectedIndex });
         }
 
         [Fact]
@@ -111,6 +116,11 @@ namespace Tests
             Text("txtWelcomeMsg2").Text = "Thanks";
             Assert.Equal(new[] { "Save Ok, Please Power On to Take Effect." }, Ui.Answering(() => Ui.Click(form, "btnSaveToVFD")));
             Assert.Equal("14 03 00 " + Hex("Shop A".PadRight(20)) + " 00 " + Hex("Thanks".PadRight(40)) + " 00",
+                BitConverter.ToString(display.Screen.Settings).Replace("-", " "));
+
+            Text("txtWelcomeMsg1").Text = "";
+            Ui.Answering(() => Ui.Click(form, "btnSaveToVFD"));
+            Assert.Equal("14 03 00 " + Hex(new string(' ', 20)) + " 00 " + Hex("Thanks".PadRight(40)) + " 00",
                 BitConverter.ToString(display.Screen.Settings).Replace("-", " "));
         }
 
@@ -182,10 +192,17 @@ namespace Tests
             }
             using (Pty other = new Pty("/dev/ttyUSB93"))
             {
-                // Answers the check, but not the settings request, as the display does.
-                other.Received += data => other.Write(data[1] == 0xEC ? new byte[] { (byte)'F' } : new byte[] { 0x13 });
+                // Answers the check, but not the settings request, as the display does; the
+                // settings that Read asks for start with one byte, and the rest comes 4 s later.
+                other.Received += data =>
+                {
+                    other.Write(data[1] == 0xEC ? new byte[] { (byte)'F' } : new byte[] { 0x13 });
+                    if (data[1] == 0xEE)
+                        ThreadPool.QueueUserWorkItem(state => { Thread.Sleep(4000); other.Write(new byte[64]); });
+                };
                 SelectPort("/dev/ttyUSB93");
                 Assert.Equal(new[] { "Reset ACK Error." }, Ui.Answering(() => Ui.Click(form, "btnResetDefault")));
+                Assert.Equal(new[] { "The operation has timed out." }, Ui.Answering(() => Ui.Click(form, "btnReadFromVFD")));
             }
         }
 

@@ -706,9 +706,14 @@ namespace VFD
 					deviceFound = true;
 				}
 
-				cboBaudRate.SelectedIndex = 0;
-				cboCommandMode.SelectedIndex = 1;
-				cboFont.SelectedIndex = 0;
+				// The defaults are set only at start, so refreshing the port list keeps the settings
+				// that the user chose.
+				if( cboBaudRate.SelectedIndex < 0)
+				{
+					cboBaudRate.SelectedIndex = 0;
+					cboCommandMode.SelectedIndex = 1;
+					cboFont.SelectedIndex = 0;
+				}
 			}
 			catch( Exception ee)
 			{
@@ -1053,7 +1058,8 @@ namespace VFD
 					// The reply layout mirrors what Save writes: setting byte, font byte, 00, 20
 					// bytes of message 1, 00, 40 bytes of message 2, 00. That is 1+1+1+20+1+40+1 =
 					// 65. Each Read blocks for one byte, so a short reply fails on the port's read
-					// timeout.
+					// timeout, which is set here as in ReceiveACKFromMCU.
+					serial.ReadTimeout = 3000;
 					int length = 65;
 					byte[] oneByte = new byte[1];
 					byte[] readBuffer = new byte[length];
@@ -1204,8 +1210,8 @@ namespace VFD
 		/// between "0x" and "h". For example, "AB0x4142hC" gives txt "AB", int "41", int "42", txt
 		/// "C". Each hex pair counts as one character, so the total is 5. Then spaces are added up
 		/// to the limit: 15 more for line 1, whose limit is 20. Lines 2 and 3 have a limit of 40.
-		/// The result replaces the stored list only when the total fits. An empty message returns
-		/// true and leaves the stored list as it was.
+		/// The result replaces the stored list only when the total fits. An empty message is read
+		/// as one space, so it is stored as a line of spaces.
 		/// </summary>
 		private bool ParseMessage( string strWhich, string msg)
 		{
@@ -1214,6 +1220,11 @@ namespace VFD
 
 			try
 			{
+				if( msg.Equals("") == true)
+				{
+					msg = " ";
+				}
+
 				if( msg.Equals("") == false)
 				{
 					string strMsg = string.Copy( msg);				
@@ -1462,6 +1473,11 @@ namespace VFD
 											break;
 										}
 									}
+								}
+								else
+								{
+									bSendIsSuccessful = false;
+									errMsg = "Handshake ACK Error";
 								}
 
 								if( bSendIsSuccessful == true)
@@ -1722,6 +1738,12 @@ namespace VFD
 
 					deviceopen = true;
 					tsDevicestatus.Text = "Device opened";
+				}
+				else
+				{
+					// closeDevice releases only an opened device, so a failed start is released here.
+					DFU_Device.CloseDeviceHandle();
+					DFU_DeviceManagement.StopReceivingDeviceNotifications(DeviceNotificationHandle);
 				}
 			}
 			else
