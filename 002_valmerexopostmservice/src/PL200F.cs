@@ -131,8 +131,7 @@ namespace valmerex.opos.tm.service
                     }
                     // Maps the rate in milliseconds to a byte count of 50 ms steps: 1000 ms gives
                     // 1000*20/1000 = 20 = "14" hex, and the 50 ms floor gives 1. Rates above 12750
-                    // ms produce more than two hex digits, which makes the command longer than one
-                    // byte.
+                    // ms produce more than two hex digits, and HexToByte drops the odd last one.
                     string BlinkInterval = (liBlinkInterval * 20 / 1000).ToString("X");
                     if (BlinkInterval.Length == 1)
                     {
@@ -337,7 +336,7 @@ namespace valmerex.opos.tm.service
             msg = msg.Replace(" ", "");
             byte[] comBuffer = new byte[msg.Length / 2];
 
-            for (int i = 0; i < msg.Length; i += 2)
+            for (int i = 0; i + 1 < msg.Length; i += 2)
                 comBuffer[i / 2] = Convert.ToByte(msg.Substring(i, 2), 16);
 
             return comBuffer;
@@ -353,6 +352,10 @@ namespace valmerex.opos.tm.service
         {
             string Parity = GetConfigurationProperty("Parity");
             string Stopbit = GetConfigurationProperty("StopBits");
+
+            // A write or read that threw before the port was closed leaves it open; it is closed
+            // here so that it can be set up again.
+            serial.Close();
 
             // A device path such as "COM1(...)" is cut at the parenthesis, and only the port name
             // is kept.
@@ -370,10 +373,11 @@ namespace valmerex.opos.tm.service
             serial.BaudRate = int.Parse(GetConfigurationProperty("BaudRate"));
             serial.DataBits = int.Parse(GetConfigurationProperty("DataBits"));
 
-            // Any value other than those named falls back to one stop bit and no parity.
+            // Any value other than those named falls back to one stop bit and no parity. A serial
+            // port cannot take no stop bit, so "None" gives one stop bit too.
             if (Stopbit.Equals("None"))
             {
-                serial.StopBits = StopBits.None;
+                serial.StopBits = StopBits.One;
             }
             else if (Stopbit.Equals("Two"))
             {
