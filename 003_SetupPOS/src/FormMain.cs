@@ -96,8 +96,9 @@ namespace SetupPOS
 		private void treeView1_AfterSelect(object sender, System.Windows.Forms.TreeViewEventArgs e)
 		{
 			try{
-				tabPage1.Controls.Clear();
-				tabPage2.Controls.Clear();
+				// The forms that the last selection put in the tabs are disposed, not only removed.
+				while(tabPage1.Controls.Count > 0) tabPage1.Controls[0].Dispose();
+				while(tabPage2.Controls.Count > 0) tabPage2.Controls[0].Dispose();
 
 				// A null Tag marks the root, the category nodes and any device shown with "(?)".
 				// Those nodes have no matching LogicalName in the XPath below, so the Delete
@@ -399,8 +400,8 @@ namespace SetupPOS
 				treeView1.ExpandAll();
 
 				//treeView1再描画後
-				tabPage1.Controls.Clear();
-				tabPage2.Controls.Clear();
+				while(tabPage1.Controls.Count > 0) tabPage1.Controls[0].Dispose();
+				while(tabPage2.Controls.Count > 0) tabPage2.Controls[0].Dispose();
 				tabControl1.SelectedTab = tabPage1;
 				btnDelete.Enabled = false;
 				tabControl1.Enabled = false;
