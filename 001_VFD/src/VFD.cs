@@ -95,7 +95,7 @@ namespace VFD
         uint sizeofdata;
         int bytesTransmitted = 0;
         byte[] firmware_down;
-        bool downloadinterupted = false;
+        bool downloadinterrupted = false;
 
 		public VFD()
 		{
@@ -532,7 +532,7 @@ namespace VFD
 				this.Text = "VFD (Version 1.1)";
                 this.ControlBox = false;
 
-                SetLabelBackColorPransparent();
+                SetLabelBackColorTransparent();
                 SetButtonMouseEvent();
                 SetCboBox();
             }
@@ -543,7 +543,7 @@ namespace VFD
 		}
 
         #region "Set Controls Event"
-		private void SetLabelBackColorPransparent()
+		private void SetLabelBackColorTransparent()
 		{
 			try
 			{
@@ -959,7 +959,7 @@ namespace VFD
 						{
 							object[] obj = (object[]) arrSendToVFD[i];
 
-							string strWhichType = (string) (((object[]) arrSendToVFD[i])[0]);
+							string strWhichType = (string) obj[0];
 
 							if( strWhichType.Equals("txt") == true)
 							{
@@ -1155,7 +1155,7 @@ namespace VFD
 								{
 									object[] obj = (object[]) arrWelcomeMsg1[i];
 
-									string strWhichType = (string) (((object[]) arrWelcomeMsg1[i])[0]);
+									string strWhichType = (string) obj[0];
 
 									if( strWhichType.Equals("txt") == true)
 									{
@@ -1171,7 +1171,7 @@ namespace VFD
 								{
 									object[] obj = (object[]) arrWelcomeMsg2[i];
 
-									string strWhichType = (string) (((object[]) arrWelcomeMsg2[i])[0]);
+									string strWhichType = (string) obj[0];
 
 									if( strWhichType.Equals("txt") == true)
 									{
@@ -1227,12 +1227,12 @@ namespace VFD
 
 				if( msg.Equals("") == false)
 				{
-					string strMsg = string.Copy( msg);				
+					string strMsg = msg;				
 					int pointOfFirstStrHex = strMsg.IndexOf("0x");
 					// When there is no "0x", this searches from index 1. The result is only used
 					// inside the branch where "0x" was found.
-					int pointOfFirstStrAtAfterFistStrHex = strMsg.IndexOf( "h", pointOfFirstStrHex+2);
-					int totalHexCharacter = 0;
+					int pointOfStrHAfterFirstStrHex = strMsg.IndexOf( "h", pointOfFirstStrHex+2);
+					int totalCharacter = 0;
 					int maximumLength = 0;
 					arrMsg.Clear();
 					bool isGood = true;					
@@ -1240,68 +1240,68 @@ namespace VFD
 					//Process the msg
 					if( pointOfFirstStrHex >= 0)
 					{
-						if( pointOfFirstStrAtAfterFistStrHex > pointOfFirstStrHex)
+						if( pointOfStrHAfterFirstStrHex > pointOfFirstStrHex)
 						{
 							arrMsg.Add( new object[]{ "txt", strMsg.Substring(0, pointOfFirstStrHex)});
-							totalHexCharacter = pointOfFirstStrHex;
+							totalCharacter = pointOfFirstStrHex;
 
 							// Takes two characters at a time between "0x" and "h". An odd number
 							// of digits makes the last pair include the "h", and WriteHex then
 							// throws when the message is sent.
-							for( int i = pointOfFirstStrHex+2; i < pointOfFirstStrAtAfterFistStrHex; i += 2)
+							for( int i = pointOfFirstStrHex+2; i < pointOfStrHAfterFirstStrHex; i += 2)
 							{
 								arrMsg.Add( new object[]{ "int", strMsg.Substring( i, 2)});
-								totalHexCharacter += 1;
+								totalCharacter += 1;
 							}
                             
-                            int pointOfAccondNext0xH = strMsg.IndexOf("0x", pointOfFirstStrAtAfterFistStrHex+1);
+                            int pointOfNextStrHex = strMsg.IndexOf("0x", pointOfStrHAfterFirstStrHex+1);
 							
-                            if( pointOfAccondNext0xH == -1 )
+                            if( pointOfNextStrHex == -1 )
                             {
-                                arrMsg.Add(new object[] { "txt", strMsg.Substring(pointOfFirstStrAtAfterFistStrHex + 1) });
-                                totalHexCharacter += strMsg.Substring(pointOfFirstStrAtAfterFistStrHex + 1).Length;
+                                arrMsg.Add(new object[] { "txt", strMsg.Substring(pointOfStrHAfterFirstStrHex + 1) });
+                                totalCharacter += strMsg.Substring(pointOfStrHAfterFirstStrHex + 1).Length;
                             }
                             else
                             {
-                                arrMsg.Add(new object[] { "txt", strMsg.Substring(pointOfFirstStrAtAfterFistStrHex + 1, pointOfAccondNext0xH - pointOfFirstStrAtAfterFistStrHex - 1) });
-                                totalHexCharacter += strMsg.Substring(pointOfFirstStrAtAfterFistStrHex + 1, pointOfAccondNext0xH - pointOfFirstStrAtAfterFistStrHex - 1).Length;
+                                arrMsg.Add(new object[] { "txt", strMsg.Substring(pointOfStrHAfterFirstStrHex + 1, pointOfNextStrHex - pointOfStrHAfterFirstStrHex - 1) });
+                                totalCharacter += strMsg.Substring(pointOfStrHAfterFirstStrHex + 1, pointOfNextStrHex - pointOfStrHAfterFirstStrHex - 1).Length;
 
                                 // This branch runs only on the first pass, where strMsg still
                                 // equals msg, so slicing msg here is the same as slicing strMsg.
-                                strMsg = msg.Substring(pointOfAccondNext0xH);
+                                strMsg = msg.Substring(pointOfNextStrHex);
 
                                 // From here on, strMsg always starts at the next "0x", so each
                                 // pass searches from index 0.
                                 pointOfFirstStrHex = 0;
-                                pointOfFirstStrAtAfterFistStrHex = strMsg.IndexOf("h", pointOfFirstStrHex);
+                                pointOfStrHAfterFirstStrHex = strMsg.IndexOf("h", pointOfFirstStrHex);
 
                                 while (pointOfFirstStrHex >= 0)
                                 {
-                                    if (pointOfFirstStrAtAfterFistStrHex > pointOfFirstStrHex)
+                                    if (pointOfStrHAfterFirstStrHex > pointOfFirstStrHex)
                                     {
-                                        for (int i = pointOfFirstStrHex + 2; i < pointOfFirstStrAtAfterFistStrHex; i += 2)
+                                        for (int i = pointOfFirstStrHex + 2; i < pointOfStrHAfterFirstStrHex; i += 2)
                                         {
                                             arrMsg.Add(new object[] { "int", strMsg.Substring(i, 2) });
-                                            totalHexCharacter += 1;
+                                            totalCharacter += 1;
                                         }
 
-                                        pointOfAccondNext0xH = strMsg.IndexOf("0x", pointOfFirstStrAtAfterFistStrHex + 1);
+                                        pointOfNextStrHex = strMsg.IndexOf("0x", pointOfStrHAfterFirstStrHex + 1);
 
-                                        if (pointOfAccondNext0xH == -1)
+                                        if (pointOfNextStrHex == -1)
                                         {
-                                            arrMsg.Add(new object[] { "txt", strMsg.Substring(pointOfFirstStrAtAfterFistStrHex + 1) });
-                                            totalHexCharacter += strMsg.Substring(pointOfFirstStrAtAfterFistStrHex + 1).Length;
+                                            arrMsg.Add(new object[] { "txt", strMsg.Substring(pointOfStrHAfterFirstStrHex + 1) });
+                                            totalCharacter += strMsg.Substring(pointOfStrHAfterFirstStrHex + 1).Length;
                                             pointOfFirstStrHex = -1;
                                         }
                                         else
                                         {
-                                            arrMsg.Add(new object[] { "txt", strMsg.Substring(pointOfFirstStrAtAfterFistStrHex + 1, pointOfAccondNext0xH - pointOfFirstStrAtAfterFistStrHex - 1) });
-                                            totalHexCharacter += strMsg.Substring(pointOfFirstStrAtAfterFistStrHex + 1, pointOfAccondNext0xH - pointOfFirstStrAtAfterFistStrHex - 1).Length;
+                                            arrMsg.Add(new object[] { "txt", strMsg.Substring(pointOfStrHAfterFirstStrHex + 1, pointOfNextStrHex - pointOfStrHAfterFirstStrHex - 1) });
+                                            totalCharacter += strMsg.Substring(pointOfStrHAfterFirstStrHex + 1, pointOfNextStrHex - pointOfStrHAfterFirstStrHex - 1).Length;
 
-                                            strMsg = strMsg.Substring(pointOfAccondNext0xH);
+                                            strMsg = strMsg.Substring(pointOfNextStrHex);
 
                                             pointOfFirstStrHex = 0;
-                                            pointOfFirstStrAtAfterFistStrHex = strMsg.IndexOf("h", pointOfFirstStrHex);
+                                            pointOfStrHAfterFirstStrHex = strMsg.IndexOf("h", pointOfFirstStrHex);
                                         }
                                     }
                                     else
@@ -1324,7 +1324,7 @@ namespace VFD
 					else
 					{
 						arrMsg.Add( new object[]{ "txt", strMsg});
-						totalHexCharacter = strMsg.Length;
+						totalCharacter = strMsg.Length;
 					}
 
 					if( isGood == true)
@@ -1344,9 +1344,9 @@ namespace VFD
 
 						// The padding makes every entry exactly maximumLength characters long. The
 						// device reads fixed-width fields.
-						if( totalHexCharacter <= maximumLength)
+						if( totalCharacter <= maximumLength)
 						{
-							arrMsg.Add( new object[]{ "txt", new string(' ', maximumLength - totalHexCharacter)});
+							arrMsg.Add( new object[]{ "txt", new string(' ', maximumLength - totalCharacter)});
 
 							if( strWhich.Equals("1"))
 							{
@@ -1655,11 +1655,11 @@ namespace VFD
 		private bool devicemanager()
 		{
             byte[] descriptor = new byte[50];
-            uint transerred = 0;
+            uint transferred = 0;
 			
             mode = MODE_NONE;
 
-            bool deviceconencted = false;
+            bool deviceconnected = false;
 
             System.Threading.Thread.Sleep(1000);
             Application.DoEvents();
@@ -1671,9 +1671,9 @@ namespace VFD
 
                 if (openDevice())   //Connect the device
                 {
-                    deviceconencted = true;             
+                    deviceconnected = true;             
                     
-                    WinUsbDevice.getdescriptor(descriptor, ref transerred,2); 
+                    WinUsbDevice.getdescriptor(descriptor, ref transferred,2); 
                     BLOCK_SIZE = descriptor[23];        
                 }
 				else
@@ -1686,7 +1686,7 @@ namespace VFD
 				MessageBox.Show(" Error: Device Not Found(ScanDevice), Please Repower On the VFD");
 			}
 
-			return deviceconencted;
+			return deviceconnected;
 		}
 
 		// Search the device
@@ -1816,7 +1816,6 @@ namespace VFD
             {
                 length = (uint)fileStream.Length;
 
-                buffer = new byte[length];
                 buffer = binaryReader.ReadBytes((int)length);//Read the file
             }  //Read the firmware to download
 
@@ -1993,29 +1992,29 @@ namespace VFD
         }
 
         /// <summary>
-        /// Copies block blocknum of the file into arr_8. A last partial block is padded with 0xFF.
+        /// Copies block blocknum of the file into sendData. A last partial block is padded with 0xFF.
         /// For example, 100 bytes with a 64-byte block and blocknum 1 copies 36 bytes and fills 28
         /// with 0xFF.
         /// </summary>
-        private void PrepareData(uint sizeofdata, int blocknum, byte[] arr_8, byte[] arr)
+        private void PrepareData(uint sizeofdata, int blocknum, byte[] sendData, byte[] firmware)
         {
             int i;
             if ((sizeofdata - blocknum * BLOCK_SIZE) >= BLOCK_SIZE)
             {
                 for (i = 0; i < BLOCK_SIZE; i++)
                 {
-                    arr_8[i] = arr[blocknum * BLOCK_SIZE + i];
+                    sendData[i] = firmware[blocknum * BLOCK_SIZE + i];
                 }
             }
             else
             {
                 for (i = 0; i < (sizeofdata - blocknum * BLOCK_SIZE); i++)
                 {
-                    arr_8[i] = arr[blocknum * BLOCK_SIZE + i];
+                    sendData[i] = firmware[blocknum * BLOCK_SIZE + i];
                 }
                 for (i = (int)(sizeofdata - blocknum * BLOCK_SIZE); i < BLOCK_SIZE; i++)
                 {
-                    arr_8[i] = 0xff;
+                    sendData[i] = 0xff;
                 }
             }
         }
@@ -2085,7 +2084,7 @@ namespace VFD
             {
                 if (programstate == ST_DOWNLOADING) //removing device control for download interuption
                 {
-                    downloadinterupted = true;
+                    downloadinterrupted = true;
                 }
                 closeDevice();
             }
