@@ -52,18 +52,14 @@ namespace valmerex.opos.tm.service
 
             // Entry 0 covers the full 2x20 screen; its first two values are the origin that
             // CursorControl adds to cursor positions.
-            int[] initialView = new int[] { 0, 0, 2, 20, 2, 20 };
-            viewPort.Add(initialView);
+            viewPort.Add(new int[] { 0, 0, valmerexRows, valmerexCols, valmerexRows, valmerexCols });
         }
 
         protected override LineDisplayScreenMode[] LineDisplayScreenModes
         {
             get
             {
-                LineDisplayScreenMode base1 = new LineDisplayScreenMode(20, 2, 0, 0);
-                LineDisplayScreenMode[] modes = new LineDisplayScreenMode[] { base1 };
-
-                return modes;
+                return new LineDisplayScreenMode[] { new LineDisplayScreenMode(valmerexCols, valmerexRows, 0, 0) };
             }
         }
 
@@ -238,11 +234,7 @@ namespace valmerex.opos.tm.service
 
         public override void CreateWindow(int viewportRow, int viewportColumn, int viewportHeight, int viewportWidth, int windowHeight, int windowWidth)
         {
-            int[] newView =
-                            {
-                viewportRow, viewportColumn, viewportHeight, viewportWidth, windowHeight, windowWidth
-            };
-            viewPort.Add(newView);
+            viewPort.Add(new int[] { viewportRow, viewportColumn, viewportHeight, viewportWidth, windowHeight, windowWidth });
 
             base.CreateWindow(viewportRow, viewportColumn, viewportHeight, viewportWidth, windowHeight, windowWidth);
         }
