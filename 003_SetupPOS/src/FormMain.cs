@@ -87,7 +87,7 @@ namespace SetupPOS
 		{
 			try{
 				//btnAdd -> treeView1
-				this.ActiveControl = (Control)this.treeView1;
+				this.ActiveControl = this.treeView1;
 			}catch(Exception ex){
 				MessageBox.Show(ex.ToString());
 			}
@@ -267,7 +267,6 @@ namespace SetupPOS
 					if(dr == DialogResult.Yes){
 
 
-						XmlNode node_LogicalName = doc.SelectSingleNode(xpath);
 						XmlNode node_Device = doc.SelectSingleNode(xpath).ParentNode;
 						XmlNode node_ServiceObject = doc.SelectSingleNode(xpath).ParentNode.ParentNode;
 						//ノードを削除
@@ -415,14 +414,14 @@ namespace SetupPOS
 		/// This searches only three levels (root, category, device) and selects the first node
 		/// whose text matches exactly. Names shown with "(?)" never match a plain logical name.
 		/// </summary>
-		private void myTreeViewFind(string node)
+		private void myTreeViewFind(string logicalName)
 		{
 			bool fin = false;
 
 			foreach(TreeNode tnOPOSDev in treeView1.Nodes){
 				foreach(TreeNode tn_ServiceObject in tnOPOSDev.Nodes){
 					foreach(TreeNode tn_LogicalName in tn_ServiceObject.Nodes){
-						if(tn_LogicalName.Text.Equals(node)){
+						if(tn_LogicalName.Text.Equals(logicalName)){
 							// Setting SelectedNode raises AfterSelect, which refills both tabs for
 							// the found device.
 							treeView1.SelectedNode = tn_LogicalName;
