@@ -155,7 +155,9 @@ namespace Tests
             foreach (string name in new[] { "Counter1", "Counter2" })
             {
                 Add(name);
-                Reactivate();
+                // Now and then an activation brings no Activated event in time, so it is tried again.
+                for (int i = 0; i < 5 && (Tree.SelectedNode == null || Tree.SelectedNode.Text != name); i++)
+                    Reactivate();
                 Assert.Equal(name, Tree.SelectedNode.Text);
                 Assert.Equal(@"OPOS Device\LineDisplay\" + name, Tree.SelectedNode.FullPath);
             }
